@@ -8,7 +8,6 @@ using UnityEngine;
 
 public enum Biome
 {
-    None,
     Meadows,
     BlackForest
 }
