@@ -38,7 +38,7 @@ public class BiomeMusicSync : BaseUnityPlugin
         _instance = this;
         try
         {
-            Harmony harmony = new Harmony("velveren.valheim.biomemusicsync");
+            Harmony harmony = new Harmony(PluginGUID);
             HarmonyMethod prefix = new HarmonyMethod(
                 typeof(BiomeMusicSync).GetMethod("StartMusicPrefix",
                     BindingFlags.Static | BindingFlags.NonPublic));
