@@ -172,10 +172,8 @@ public class BiomeMusicSync : BaseUnityPlugin
     private static string GetMusicName(object music)
     {
         if (music == null) return "";
-        string s = music as string;
-        if (s != null) return s;
-        object name = GetMember(music, "m_name");
-        return (name != null ? name.ToString() : null) ?? "";
+        if (music is string s) return s;
+        return GetMember(music, "m_name")?.ToString() ?? "";
     }
 
     private static object FindMusic(object manager, string name)
@@ -319,7 +317,7 @@ public class BiomeMusicSync : BaseUnityPlugin
             pkg.Write(sent);
             pkg.Write((double)source.time);
             // Target 0L routes the message to every peer.
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, RpcName, new object[] { pkg });
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, RpcName, pkg);
         }
         catch (Exception e)
         {
