@@ -385,7 +385,7 @@ public class BiomeMusicSync : BaseUnityPlugin
 
             // Clock value at which the host's track started. Noisy samples
             // (RTT spikes) only move the estimate slightly.
-            double local = (_getTimeSeconds != null || !_netTimeChecked)
+            double start = (_getTimeSeconds != null || !_netTimeChecked)
                 ? sent - hostTime
                 : Now() - hostTime;
 
@@ -393,13 +393,13 @@ public class BiomeMusicSync : BaseUnityPlugin
             // Smaller differences are blended at 20% so one late packet moves _t0 only a fifth of
             // its error.
             if (!_hasState || track != _hostTrack || clip != _hostClip
-                || Math.Abs(local - _t0) > 1.0)
+                || Math.Abs(start - _t0) > 1.0)
             {
-                _t0 = local;
+                _t0 = start;
             }
             else
             {
-                _t0 += (local - _t0) * 0.2;
+                _t0 += (start - _t0) * 0.2;
             }
 
             _hostBiome = biome;
@@ -482,19 +482,19 @@ public class BiomeMusicSync : BaseUnityPlugin
 
             // Expected playback position on the host right now. Looping clips wrap into [0, len),
             // e.g. 130.0 on a 60 s clip gives 10.0, and a negative remainder is shifted up by len.
-            double adjusted = Now() - _t0;
+            double expected = Now() - _t0;
             float len = clip.length;
             if (source.loop)
             {
-                adjusted %= len;
-                if (adjusted < 0) adjusted += len;
+                expected %= len;
+                if (expected < 0) expected += len;
             }
             else
             {
                 // A non-looping clip whose expected position is within 0.05 s of its end is left
                 // alone instead of being restarted.
-                if (adjusted >= len - 0.05) return; // host has already finished
-                if (adjusted < 0) adjusted = 0;
+                if (expected >= len - 0.05) return; // host has already finished
+                if (expected < 0) expected = 0;
             }
 
             if (source.clip != clip)
@@ -502,20 +502,20 @@ public class BiomeMusicSync : BaseUnityPlugin
                 source.clip = clip;
                 // A clip change also resets pitch and jumps straight to the expected position.
                 source.pitch = 1f;
-                source.time = (float)adjusted;
+                source.time = (float)expected;
                 source.Play();
                 return;
             }
 
             if (!source.isPlaying)
             {
-                source.time = (float)adjusted;
+                source.time = (float)expected;
                 source.Play();
                 return;
             }
 
             // Positive drift means the client is behind the host, negative means it is ahead.
-            float drift = (float)adjusted - source.time;
+            float drift = (float)expected - source.time;
             if (source.loop)
             {
                 // shortest signed distance on the loop circle
@@ -529,7 +529,7 @@ public class BiomeMusicSync : BaseUnityPlugin
             if (abs > HardSeekThreshold)
             {
                 // jump / clock break
-                source.time = Mathf.Clamp((float)adjusted, 0f, len - 0.05f);
+                source.time = Mathf.Clamp((float)expected, 0f, len - 0.05f);
                 source.pitch = 1f;
                 _pitchTouched = true;
                 return;
